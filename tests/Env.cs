@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -73,7 +74,8 @@ static class Env {
     public static LauncherForm Shown(string disc) {
         var form = new LauncherForm(disc);
         form.Show();
-        Pump(() => Form.ActiveForm == form, 5000);
+        // Active, and painted: the click targets come from the last paint.
+        Pump(() => Form.ActiveForm == form && Field<RectangleF[]>(form, "values") != null, 5000);
         return form;
     }
 
