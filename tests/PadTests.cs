@@ -57,10 +57,11 @@ public class PadTests {
         Rectangle window = form.Bounds;
         Action<float, float> click = (x, y) => Env.Call(form, "OnMouseClick",
             new MouseEventArgs(MouseButtons.Left, 1, (int)x, (int)y, 0));
+        Rectangle screen = Screen.FromControl(form).Bounds;
+        Func<bool> still = () => !Env.Field<System.Windows.Forms.Timer>(form, "animTimer").Enabled;
         // The maximise capsule, then the zoom runs.
         click(887, 22);
-        Env.Pump(() => false, 600);
-        Rectangle screen = Screen.FromControl(form).Bounds;
+        Env.Pump(() => still() && form.ClientSize == screen.Size, 3000);
         Assert.Equal(screen.Size, form.ClientSize);
         float scale = Math.Min(screen.Width / 960f, screen.Height / 540f);
         PointF offset = new PointF((screen.Width - 960 * scale) / 2, (screen.Height - 540 * scale) / 2);
@@ -73,7 +74,7 @@ public class PadTests {
         Assert.Equal(true, form.Settings()["movies"]);
 
         click(offset.X + 887 * scale, offset.Y + 22 * scale);
-        Env.Pump(() => false, 600);
+        Env.Pump(() => still() && form.Bounds == window, 3000);
         Assert.Equal(window, form.Bounds);
         form.Dispose();
     }
