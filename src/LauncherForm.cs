@@ -723,14 +723,15 @@ internal class LauncherForm : Form {
             return;
         }
         if (build != null && !build.HasExited) {
+            // The timer stops first so BuildTick never reports the killed build as a failure.
+            timer.Stop();
             if (System.Windows.Forms.MessageBox.Show("Stop the build?", "DOA3 launcher",
                                                      System.Windows.Forms.MessageBoxButtons.YesNo)
                 != System.Windows.Forms.DialogResult.Yes) {
+                timer.Start();
                 e.Cancel = true;
                 return;
             }
-            // The timer stops first so BuildTick never reports the killed build as a failure.
-            timer.Stop();
             // Stops the whole process tree, not just the cmd.exe the launcher started.
             using (Process kill = Process.Start(new ProcessStartInfo("taskkill",
                 "/T /F /PID " + build.Id) { UseShellExecute = false, CreateNoWindow = true }))

@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -21,6 +23,70 @@ public class BuildTests {
         Assert.Equal("usa", form.Settings()["version"]);
         Assert.True(File.Exists(Game.Private(@"imported-disc\disc\intro.xmv")));
         form.Dispose();
+    }
+
+    // Closes the window and answers "Stop the build?" a second after the condition first holds.
+    // Mono hands an exception thrown while closing to Application.ThreadException.
+    static void CloseAnswering(Form form, DialogResult answer, Func<bool> when) {
+        var held = new Stopwatch();
+        Exception thrown = null;
+        ThreadExceptionEventHandler note = (_, e) => thrown = e.Exception;
+        Application.ThreadException += note;
+        using (var answerer = new System.Windows.Forms.Timer { Interval = 100 }) {
+            answerer.Tick += (_, __) => {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+                if (box == null || !(held.IsRunning || when())) return;
+                held.Start();
+                if (held.ElapsedMilliseconds < 1000) return;
+                answerer.Stop();
+                box.DialogResult = answer;
+            };
+            answerer.Start();
+            form.Close();
+        }
+        Application.ThreadException -= note;
+        Assert.Null(thrown);
+    }
+
+    static bool BuildEnded() {
+        return File.Exists(Game.Private("build.log")) && File.ReadAllText(Game.Private("build.log")).Contains("Installed");
+    }
+
+    [Fact]
+    public void StoppingTheBuildOnCloseEndsItsProcesses() {
+        Env.Clean();
+        var form = Env.Shown(Env.Disc("usa", "default.xbe"));
+        Env.Key(form, Keys.Enter);
+        // The build's start saved the settings once; closing saves them again.
+        File.Delete(Game.Private("launcher.json"));
+        CloseAnswering(form, DialogResult.Yes, () => true);
+        Assert.True(form.IsDisposed);
+        Assert.True(File.Exists(Game.Private("launcher.json")));
+        // The build script, had it lived on, would have ended by now and recorded its build.
+        Thread.Sleep(8000);
+        Assert.False(BuildEnded());
+        Assert.Empty(Game.Installed());
+    }
+
+    [Fact]
+    public void TheQuestionMayOutlastTheBuild() {
+        Env.Clean();
+        var form = Env.Shown(Env.Disc("usa", "default.xbe"));
+        Env.Key(form, Keys.Enter);
+        CloseAnswering(form, DialogResult.No, BuildEnded);
+        Assert.False(form.IsDisposed);
+        Env.Pump(() => Env.Field<Process>(form, "build") == null, 5000);
+        Assert.Equal("Build complete. Choose Start Game to play", Env.Field<string>(form, "notice"));
+        Assert.Equal("usa", form.Settings()["version"]);
+
+        // Build again: Build is four rows below Start Game.
+        Env.Key(form, Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter);
+        Assert.NotNull(Env.Field<Process>(form, "build"));
+        Env.Pump(() => !BuildEnded(), 5000);
+        File.Delete(Game.Private("launcher.json"));
+        CloseAnswering(form, DialogResult.Yes, BuildEnded);
+        Assert.True(form.IsDisposed);
+        Assert.True(File.Exists(Game.Private("launcher.json")));
     }
 
     [Fact]
