@@ -98,8 +98,8 @@ internal static class Game
             }
         else
             all.Add(Entry(record));
-        // Only builds whose runner and disc folder are still present.
-        return all.Where(i => File.Exists(i.Runner) && Directory.Exists(Private(i.PlayDisc))).ToList();
+        // Only builds whose runner is still present. Play makes a missing play disc folder.
+        return all.Where(i => File.Exists(i.Runner)).ToList();
     }
 
     public static Install Chosen(Dictionary<string, object> settings)

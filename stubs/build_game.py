@@ -2,8 +2,9 @@
 
 Takes the extracted disc folder, or none for the disc already extracted, and --movies or
 --no-movies. It copies the disc into private\\imported-disc\\disc, gives the build named after the
-disc folder its own folder under build\\ with the game stand-in as its runners, and its own play disc
-under private\\, and records it in private\\build.json. A disc image (.iso) it cannot read.
+disc folder its own folder under build\\ with the game stand-in as its runners, and records it in
+private\\build.json with its play disc folder, which the launcher makes on first play. A disc image
+(.iso) it cannot read.
 """
 import json
 import os
@@ -64,8 +65,6 @@ def main(args):
     os.makedirs(build_dir, exist_ok=True)
     for runner in ('recomp_program_runner.exe', 'recomp_program_runner_vulkan.exe'):
         shutil.copy(os.path.join(tools, 'recomp_program_runner.exe'), os.path.join(build_dir, runner))
-    step('Making the play disc private\\play-%s' % folder)
-    copy(extracted, os.path.join(private, 'play-' + folder))
 
     record_path = os.path.join(private, 'build.json')
     try:

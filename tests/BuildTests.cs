@@ -124,9 +124,7 @@ public class BuildTests {
 
         Env.MakeBuild("two");
         Env.MakeBuild("gone");
-        Env.MakeBuild("bare");
         Directory.Delete(Path.Combine(Game.Root, "build", "gone"), true);
-        Directory.Delete(Game.Private("play-bare"), true);
         Env.Write("build.json", File.ReadAllText(Game.Private("build.json")).Replace("[", "[7, \"x\", "));
         Assert.Equal(new[] { "one", "two" }, Game.Installed().Select(i => i.Name));
         Assert.Equal("one", Game.Chosen(new Dictionary<string, object> { { "version", "one" } }).Name);

@@ -37,15 +37,16 @@ static class Env {
         return folder;
     }
 
-    // A build as the build tool records it, with the game stand-in as its runners.
+    // A build as the build tool records it, with the game stand-in as its runners and the disc it
+    // extracted, from which Play makes the play disc folder.
     public static void MakeBuild(string name, bool vulkan = true, string xbe = "default.xbe") {
         string dir = Path.Combine(Game.Root, "build", name);
         Directory.CreateDirectory(dir);
         string game = Path.Combine(Game.Root, "tools", "recomp_program_runner.exe");
         File.Copy(game, Path.Combine(dir, "recomp_program_runner.exe"));
         if (vulkan) File.Copy(game, Path.Combine(dir, "recomp_program_runner_vulkan.exe"));
-        Directory.CreateDirectory(Game.Private("play-" + name));
-        File.WriteAllText(Path.Combine(Game.Private("play-" + name), "default.xbe"), "xbe");
+        Directory.CreateDirectory(Game.Private(@"imported-disc\disc"));
+        File.WriteAllText(Game.Private(@"imported-disc\disc\default.xbe"), "xbe");
         var record = Game.Installed().ConvertAll(i => (object)new Dictionary<string, object> {
             { "version", i.Name }, { "play_disc", i.PlayDisc }, { "xbe", i.Xbe }, { "build_dir", i.BuildDir } });
         record.Add(new Dictionary<string, object> {

@@ -39,6 +39,8 @@ public class PlayTests {
                 "RECOMP_DOAXBV_DISC=" + swim, "RECOMP_COSTUME_PACK=" + Game.Private("doaxbv-suits.pack"),
                 "RECOMP_COSTUME_START_FAVORITE=1" })
             Assert.Contains(line + "\n", log);
+        // The build left no play disc folder: Play made it from the extracted disc.
+        Assert.Equal("xbe", File.ReadAllText(Path.Combine(Game.Private("play-usa"), "default.xbe")));
         Assert.Equal("suits", File.ReadAllText(Game.Private("doaxbv-suits.pack")));
     }
 
