@@ -630,7 +630,7 @@ internal class LauncherForm : Form {
         }
         string[] python = FindPython();
         if (python == null) {
-            System.Windows.Forms.MessageBox.Show("Install Python 3.12 or newer from https://www.python.org/downloads/windows/ and add it to PATH, then build again.",
+            MessageBox.Show("Install Python 3.12 or newer from https://www.python.org/downloads/windows/ and add it to PATH, then build again.",
                 "DOA3 launcher");
             return;
         }
@@ -707,7 +707,7 @@ internal class LauncherForm : Form {
             menu = 0; inPage = true; row = 0;
         } else {
             notice = "Build failed; see private\\build.log";
-            System.Windows.Forms.MessageBox.Show("The build failed:\n\n" +
+            MessageBox.Show("The build failed:\n\n" +
                 Tail(buildLog + ".err", 8) + "\n\nFull output: " + buildLog,
                 "DOA3 launcher");
         }
@@ -725,9 +725,8 @@ internal class LauncherForm : Form {
         if (build != null && !build.HasExited) {
             // The timer stops first so BuildTick never reports the killed build as a failure.
             timer.Stop();
-            if (System.Windows.Forms.MessageBox.Show("Stop the build?", "DOA3 launcher",
-                                                     System.Windows.Forms.MessageBoxButtons.YesNo)
-                != System.Windows.Forms.DialogResult.Yes) {
+            if (MessageBox.Show("Stop the build?", "DOA3 launcher", MessageBoxButtons.YesNo)
+                != DialogResult.Yes) {
                 timer.Start();
                 e.Cancel = true;
                 return;
@@ -1109,7 +1108,7 @@ internal class LauncherForm : Form {
         // values comes from the last paint, so the length is checked before indexing.
         RectangleF value = values != null && r < values.Length ? values[r] : RectangleF.Empty;
         // The left half of the value lowers it and the right half raises it.
-        if (value.Contains(p.X, p.Y)) ChangeValue((float)p.X < value.X + value.Width / 2 ? -1 : 1);
+        if (value.Contains(p.X, p.Y)) ChangeValue(p.X < value.X + value.Width / 2 ? -1 : 1);
         Invalidate();
     }
 
@@ -1156,7 +1155,7 @@ internal class LauncherForm : Form {
         // The row and the page share one status line.
         updateRow.Info = pages[UpdatePage].Info = UpdateStatus();
         if (result == UpdateResult.Installed) {
-            System.Windows.Forms.MessageBox.Show(message, "DOA3 launcher");
+            MessageBox.Show(message, "DOA3 launcher");
             KeepSettings();
             // The new launcher starts before this one closes. Settings are saved first so it reads
             // them.
