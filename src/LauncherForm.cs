@@ -423,9 +423,9 @@ internal class LauncherForm : Form {
         // The corner's controls, in the order they read: minimise, maximise,
         // quit. Capsules stand off from the edges the way the buttons do.
         caps = new RectangleF[3];
-        // Right to left from W - 30. Quit lands at x = 908, maximise at 876 and minimise at 844,
+        // Right to left from W - Side. Quit lands at x = 908, maximise at 876 and minimise at 844,
         // each 22 wide with 10 between them.
-        float x = W - 30; int cap = 2;
+        float x = W - Side; int cap = 2;
         for (; cap >= 0; cap--) {
             x -= 22; if (cap < 2) x -= 10;
             caps[cap] = new RectangleF(x, 12, 22, 20);
@@ -496,7 +496,7 @@ internal class LauncherForm : Form {
         Font tabLook = tabFont;
         var tabWidths = new float[pages.Length];
         float tabTotal = 0;
-        float right = 440;  // the panel's grid: its edge minus the list's inset
+        float right = PanelW - Inset * 2;  // the panel's grid: its width less the list's inset each side
         int size = 14;
         // Tries the font from 14 px down to no smaller than 10 px. It stops as soon as the names
         // plus 12 px between each pair fit in 440 px.
@@ -578,7 +578,7 @@ internal class LauncherForm : Form {
         string line = notice ?? (inPage ? rows[row].Info : page.Info);
         g.DrawLine(rule, Inset, 466, PanelW - Inset, 466);
         g.DrawString(line, infoFont, new SolidBrush(Rgb(0xD8, 0xCA, 0xBC)),
-                     new RectangleF(Inset, InfoY, PanelW - 40, 2 * infoFont.GetHeight(g) + 2), wrap);
+                     new RectangleF(Inset, InfoY, PanelW - Inset * 2, 2 * infoFont.GetHeight(g) + 2), wrap);
     }
 
     // The bundled interpreter, else a Python 3.12 or newer on PATH; null when
@@ -698,13 +698,13 @@ internal class LauncherForm : Form {
         build = null;
         // Keeps the Version row on the same build when the new list still holds it.
         RefreshVersions(ChosenName ?? savedVersion);
-        pages[0].Info = BuildStatus();
-        pages[0].Rows[0].Info = PlayInfo();
+        pages[GamePage].Info = BuildStatus();
+        pages[GamePage].Rows[0].Info = PlayInfo();
         chooseGame.Info = SourceName();
         if (code == 0) {
             notice = "Build complete. Choose Start Game to play";
             // A successful build moves the focus to Start Game.
-            menu = 0; inPage = true; row = 0;
+            menu = GamePage; inPage = true; row = 0;
         } else {
             notice = "Build failed; see private\\build.log";
             MessageBox.Show("The build failed:\n\n" +
@@ -767,7 +767,7 @@ internal class LauncherForm : Form {
         if (r.Names != null)
             r.Index = Clamp(r.Index + delta, r.Names.Length - 1);
         // Start Game's description names the chosen version, so it follows the Version row.
-        if (r == chooseVersion) pages[0].Rows[0].Info = PlayInfo();
+        if (r == chooseVersion) pages[GamePage].Rows[0].Info = PlayInfo();
     }
 
     static string Choose(string title, string filter) {
@@ -781,7 +781,7 @@ internal class LauncherForm : Form {
         if (Installing) { notice = "Wait for the update to finish"; return; }
         if (build != null) { notice = "Wait for the build to finish"; return; }
         if (Chosen == null) {
-            menu = 0;
+            menu = GamePage;
             inPage = true;
             // Without any disc the focus goes to the DOA3 Disc row; with one it goes to Build.
             row = string.IsNullOrEmpty(gameSource) && !Extracted() ? GameDiscRow : GameBuildRow;
@@ -790,7 +790,7 @@ internal class LauncherForm : Form {
         }
         // Direct3D 11 needs nothing extra. Vulkan also needs the runner that a build adds.
         if (renderer.Index == 1 && !File.Exists(Chosen.VulkanRunner)) {
-            menu = 0;
+            menu = GamePage;
             inPage = true;
             row = GameBuildRow;
             notice = "Build again to add Vulkan, or choose Direct3D 11";
@@ -912,7 +912,7 @@ internal class LauncherForm : Form {
             gameSource = path.EndsWith(".xbe", StringComparison.OrdinalIgnoreCase) ?
                 Path.GetDirectoryName(path) : path;
             chooseGame.Info = SourceName();
-            menu = 0;
+            menu = GamePage;
             inPage = true;
             row = GameBuildRow;
             notice = SourceName() + ". Press Build";
