@@ -279,9 +279,9 @@ internal class LauncherForm : Form {
         versions = Game.Installed();
         chooseVersion.Names = versions.Count > 0
             ? versions.Select(v => v.Name).ToArray() : new[] { "None" };
-        int l = versions.FindIndex(v => v.Name == remember);
+        int found = versions.FindIndex(v => v.Name == remember);
         // With no versions, the row sits on index 0, which reads "None".
-        chooseVersion.Index = l >= 0 ? l : Math.Max(versions.Count - 1, 0);
+        chooseVersion.Index = found >= 0 ? found : Math.Max(versions.Count - 1, 0);
     }
 
     string PlayInfo() {
@@ -560,13 +560,13 @@ internal class LauncherForm : Form {
                 g.DrawString(verb, smallFont, new SolidBrush(selected ? dark : amber), area, center);
             } else {
                 string value = r.Names[r.Index].ToUpperInvariant();
-                float right2 = PanelW - Inset - 25;
-                float left = right2 - g.MeasureString(value, menuFont).Width;
+                float valueRight = PanelW - Inset - 25;
+                float left = valueRight - g.MeasureString(value, menuFont).Width;
                 Color pip = selected ? amber : Rgb(0xF1, 0xC5, 0x8F, 0x82);
                 if (r.Index > 0) Arrow(g, left - 6, mid, -1, 0, pip);
                 if (r.Index < r.Names.Length - 1) Arrow(g, PanelW - Inset - 19, mid, 1, 0, pip);
                 g.DrawString(value, menuFont, new SolidBrush(selected ? Color.White : Rgb(0xE8, 0xDE, 0xD4)),
-                             new RectangleF(left, y, right2 - left, RowH), near);
+                             new RectangleF(left, y, valueRight - left, RowH), near);
                 // The hit area starts 17 px left of the value to take in the left arrow and runs
                 // to the right arrow. Action rows leave an empty rectangle, so they never change a
                 // value by click.
