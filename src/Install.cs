@@ -343,7 +343,6 @@ internal static class Game
             // case-insensitively.
             if (Array.IndexOf(KeyActions, pair.Key) < 0 || key == null
                 || !codes.TryGetValue(key.ToUpperInvariant(), out code))
-
                 return "private\\keyboard.json: cannot bind \"" + pair.Key + "\" to "
                     + new JavaScriptSerializer().Serialize(pair.Value) + "; buttons are "
                     + string.Join(", ", KeyActions)

@@ -680,7 +680,7 @@ internal class LauncherForm : Form {
 
     // The build has no console, so the last line of its log shows as the notice.
     void BuildTick() {
-    string line = Tail(buildLog, 1);
+        string line = Tail(buildLog, 1);
         if (line.Length > 0) notice = line;  // keeps the last notice while the log is empty
         // The log is read before the exit check, so the final line still reaches the notice.
         if (build.HasExited) {
